@@ -1,0 +1,31 @@
+using QuataDor.Config;
+using System;
+
+namespace QuataDor.Tools
+{
+    public static class ElratecHelper
+    {
+        /// <summary>
+        /// Generate a random external message id 
+        /// </summary>
+        /// <returns>A valid generated message Id</returns>
+        public static string GenerateMessageId()
+        {
+            // The upper bound of Next is exclusive, so the suffix is always 10000000 to 99999998.
+            Random gen = new Random();
+            // Format: MID-99999-9999999999-1-99999999
+            return "MID-" + CalreZoConfig.Instance.EbXML.CPAID + '-' + TimeStamp.UnixTimeStampUTC() + @"-1-" + gen.Next(10000000, 99999999);
+        }
+
+        /// <summary>
+        /// Generate a random external conversation id 
+        /// </summary>
+        /// <returns>A valid generated conversation Id</returns>
+        public static string GenerateConversationId()
+        {
+            Random gen = new Random();
+            // CID-99999-9999999999-1-99999999
+            return "CID-" + CalreZoConfig.Instance.EbXML.CPAID + '-' + TimeStamp.UnixTimeStampUTC() + @"-1-" + gen.Next(10000000, 99999999);
+        }
+    }
+}
