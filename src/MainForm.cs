@@ -2,6 +2,8 @@ using System;
 using System.Windows.Forms;
 using System.ComponentModel;
 using System.Reflection;
+using QuataDor.Config;
+using QuataDor.Service;
 
 namespace QuataDor {
 	public partial class MainForm : Form {

@@ -91,7 +91,7 @@ namespace QuataDor
                 case CommandLineLaunchMode.MailTest: // Mail Test
                     if (ReadConfiguration())
                     {
-                        Pop3Manager.Instance.Test();
+                        Pop3Manager.Instance.EchoTestMailConfiguration();
                     }
                     break;
                 case CommandLineLaunchMode.MailDebug: // Debug d'un mail possédant une erreur

@@ -82,6 +82,8 @@ namespace QuataDor.Tools
             string productName = (attr.Length == 0) ? "" :
                 ((AssemblyProductAttribute)attr[0]).Product;
             string NomComplet = String.Format("{0} {1}", productName, VersionName);
+            Console.WriteLine(NomComplet);
+            log.Info(NomComplet);
         }
         public void echoUsage()
         {

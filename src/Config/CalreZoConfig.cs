@@ -2,29 +2,11 @@ using System;
 using System.Linq;
 using System.Xml;
 using System.IO;
+using QuataDor.Service;
+using QuataDor.Tools;
 
-namespace QuataDor
+namespace QuataDor.Config
 {
-    /// <summary>
-    /// Turns a target into the text used in the acknowledgement's Target attribute; Unknown and any
-    /// other value map to "Inconnu".
-    /// </summary>
-    public static class ExtensionsTarget
-    {
-        public static string GetValue(this CalreZoConfig.Target target)
-        {
-            switch (target)
-            {
-                case CalreZoConfig.Target.Test:
-                    return "Test";
-                case CalreZoConfig.Target.Production:
-                    return "Production";
-                default:
-                    return "Inconnu";
-            }
-        }
-    }
-
     /// <summary>
     /// Process-wide configuration read from one XML file. Load must run before any other part of
     /// the program reads these sections.

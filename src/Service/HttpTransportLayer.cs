@@ -4,8 +4,10 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using System.Xml;
+using QuataDor.Config;
+using QuataDor.Tools;
 
-namespace QuataDor
+namespace QuataDor.Service
 {
     /// <summary>
     /// Sends one file to the booking platform, with retries. fileInfo follows the file as it is

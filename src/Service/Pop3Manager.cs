@@ -5,8 +5,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
+using QuataDor.Config;
+using QuataDor.Tools;
 
-namespace QuataDor {
+namespace QuataDor.Service {
     class Pop3Manager {
 
         private static readonly ILog log = LogManager.GetLogger(typeof(Pop3Manager));
