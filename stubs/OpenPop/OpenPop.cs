@@ -92,13 +92,11 @@ namespace OpenPop.Mime
             get { return part.FileName; }
         }
 
+        /// <summary>
+        /// The decoded body as it was sent, line endings included.
+        /// </summary>
         public string GetBodyAsText()
         {
-            TextPart text = part as TextPart;
-            if (text != null)
-            {
-                return text.Text;
-            }
             using (var stream = new System.IO.MemoryStream())
             {
                 part.Content.DecodeTo(stream);
