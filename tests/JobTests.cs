@@ -143,7 +143,7 @@ namespace QuataDor.Tests
                 Assert.Equal("Acknowledgment", request.Headers["Action"]);
                 Assert.Equal("MID-7", request.Headers["RefMessageId"]);
                 Assert.Equal(new[] { "R7.xml" }, env.Files("sent"));
-                Assert.Equal(0, TestEnv.MailboxCount());
+                Assert.Empty(TestEnv.MailboxFiles());
             }
         }
 
@@ -158,7 +158,7 @@ namespace QuataDor.Tests
 
                 Assert.Contains("> Connexion OK", output);
                 Assert.Contains("2 message(s)", output);
-                Assert.Equal(2, TestEnv.MailboxCount());
+                Assert.Equal(2, TestEnv.MailboxFiles().Length);
             }
         }
 

@@ -149,7 +149,7 @@ namespace QuataDor.Tests
                 Assert.Empty(env.Files("incoming"));
                 Assert.False(Directory.GetFiles(env.Root, "*escape*", SearchOption.AllDirectories).Any());
                 Assert.Empty(env.Platform.Requests);
-                Assert.Equal(0, TestEnv.MailboxCount());
+                Assert.Empty(TestEnv.MailboxFiles());
             }
         }
     }

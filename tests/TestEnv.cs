@@ -105,7 +105,7 @@ namespace QuataDor.Tests
         /// </summary>
         public static void Mailbox(params string[] messages)
         {
-            foreach (string file in new[] { "new", "cur" }.SelectMany(d => Directory.GetFiles(Path.Combine(Maildir, d))))
+            foreach (string file in MailboxFiles())
             {
                 File.Delete(file);
             }
@@ -115,9 +115,9 @@ namespace QuataDor.Tests
             }
         }
 
-        public static int MailboxCount()
+        public static string[] MailboxFiles()
         {
-            return Directory.GetFiles(Path.Combine(Maildir, "new")).Length + Directory.GetFiles(Path.Combine(Maildir, "cur")).Length;
+            return new[] { "new", "cur" }.SelectMany(d => Directory.GetFiles(Path.Combine(Maildir, d))).ToArray();
         }
 
         /// <summary>
