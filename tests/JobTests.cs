@@ -17,7 +17,7 @@ namespace QuataDor.Tests
     public class JobTests
     {
         const string Meta = "MessageId=MID-7\nAction=OTA_HotelResNotifRQ\nConversationId=CID-7\n";
-        const string ResNotif = "<OTA_HotelResNotifRQ xmlns=\"" + TestEnv.OTA2001 + "\" EchoToken=\"E7\"><UniqueId Type=\"RESERVATION\" Id=\"R7\"/></OTA_HotelResNotifRQ>";
+        const string ResNotif = "<OTA_HotelResNotifRQ xmlns=\"" + TestEnv.OTA2001 + "\" EchoToken=\"E7\"><UniqueID Type=\"RESERVATION\" ID=\"R7\"/></OTA_HotelResNotifRQ>";
 
         [Fact]
         public void Test_reports_folders_mail_server_and_files_to_send()

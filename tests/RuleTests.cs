@@ -80,8 +80,8 @@ namespace QuataDor.Tests
                 env.Write("tosend", "v2006.xml", "<OTA_HotelResNotifRQ xmlns=\"http://www.opentravel.org/OTA/2006/01\"><HotelReservations><HotelReservation>" +
                     "<ResGlobalInfo><HotelReservationIDs><HotelReservationID ResID_Source=\"ELRATEC\" ResID_Value=\"R2006\"/></HotelReservationIDs>" +
                     "</ResGlobalInfo></HotelReservation></HotelReservations></OTA_HotelResNotifRQ>");
-                env.Write("tosend", "unknown.xml", "<OTA_HotelResNotifRQ xmlns=\"urn:other\"><UniqueId Type=\"RESERVATION\" Id=\"R1\"/></OTA_HotelResNotifRQ>");
-                env.Write("tosend", "noid.xml", "<OTA_HotelResNotifRQ xmlns=\"" + TestEnv.OTA2001 + "\"><UniqueId Type=\"OTHER\" Id=\"R1\"/></OTA_HotelResNotifRQ>");
+                env.Write("tosend", "unknown.xml", "<OTA_HotelResNotifRQ xmlns=\"urn:other\"><UniqueID Type=\"RESERVATION\" ID=\"R1\"/></OTA_HotelResNotifRQ>");
+                env.Write("tosend", "noid.xml", "<OTA_HotelResNotifRQ xmlns=\"" + TestEnv.OTA2001 + "\"><UniqueID Type=\"OTHER\" ID=\"R1\"/></OTA_HotelResNotifRQ>");
 
                 Send(env, "v2006.xml");
                 Exception unknown = Assert.Throws<Exception>(() => Send(env, "unknown.xml"));
@@ -142,7 +142,7 @@ namespace QuataDor.Tests
             using (TestEnv env = new TestEnv())
             {
                 TestEnv.Mailbox(TestEnv.Mail("MessageId=M\nAction=OTA_HotelResNotifRQ\nConversationId=C\n",
-                    "<OTA_HotelResNotifRQ xmlns=\"" + TestEnv.OTA2001 + "\" EchoToken=\"../../escape\"><UniqueId Type=\"RESERVATION\" Id=\"R1\"/></OTA_HotelResNotifRQ>"));
+                    "<OTA_HotelResNotifRQ xmlns=\"" + TestEnv.OTA2001 + "\" EchoToken=\"../../escape\"><UniqueID Type=\"RESERVATION\" ID=\"R1\"/></OTA_HotelResNotifRQ>"));
 
                 TestEnv.Capture(() => Pop3Manager.Instance.FetchAll());
 

@@ -323,7 +323,7 @@ namespace QuataDor.Service
                     switch (ota_version)
                     {
                         case OTAVer.v2001:
-                            XmlNode nUniqueId = xmlDocument.SelectSingleNode("//x:OTA_HotelResNotifRQ/x:UniqueId[@Type='RESERVATION']/@Id", nsManager);
+                            XmlNode nUniqueId = xmlDocument.SelectSingleNode("//x:OTA_HotelResNotifRQ/x:UniqueID[@Type='RESERVATION']/@ID", nsManager);
                             if (nUniqueId != null && nUniqueId.Value != null)
                             {
                                 reservationId = nUniqueId.Value;
