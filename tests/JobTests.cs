@@ -126,7 +126,7 @@ namespace QuataDor.Tests
         }
 
         [Fact]
-        public void Mail_acknowledges_a_valid_message_rejects_one_without_metadata_and_deletes_both()
+        public void Mail_acknowledges_and_deletes_a_valid_message_and_keeps_one_without_metadata()
         {
             using (TestEnv env = new TestEnv())
             {
@@ -143,7 +143,7 @@ namespace QuataDor.Tests
                 Assert.Equal("Acknowledgment", request.Headers["Action"]);
                 Assert.Equal("MID-7", request.Headers["RefMessageId"]);
                 Assert.Equal(new[] { "R7.xml" }, env.Files("sent"));
-                Assert.Empty(TestEnv.MailboxFiles());
+                Assert.Contains("Bonjour", File.ReadAllText(Assert.Single(TestEnv.MailboxFiles())));
             }
         }
 

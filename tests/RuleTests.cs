@@ -137,7 +137,7 @@ namespace QuataDor.Tests
         }
 
         [Fact]
-        public void Mail_whose_echo_token_leaves_the_incoming_folder_is_rejected()
+        public void Mail_whose_echo_token_leaves_the_incoming_folder_is_rejected_and_kept()
         {
             using (TestEnv env = new TestEnv())
             {
@@ -149,7 +149,7 @@ namespace QuataDor.Tests
                 Assert.Empty(env.Files("incoming"));
                 Assert.False(Directory.GetFiles(env.Root, "*escape*", SearchOption.AllDirectories).Any());
                 Assert.Empty(env.Platform.Requests);
-                Assert.Empty(TestEnv.MailboxFiles());
+                Assert.Single(TestEnv.MailboxFiles());
             }
         }
     }

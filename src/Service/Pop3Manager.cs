@@ -49,6 +49,8 @@ namespace QuataDor.Service {
 
                         try {
                             FileInfo ficaMessage = this.ExtractMessage(message);
+                            // Delete retrieved message from server once it is saved
+                            p3.DeleteMessage(i);
                             try {
                                 HttpTransportLayer htl = new HttpTransportLayer(ficaMessage.FullName);
                                 htl.Execute();
@@ -60,10 +62,6 @@ namespace QuataDor.Service {
                         catch (Exception bemale) {
                             Console.WriteLine("ERREUR: message invalide !");
                             log.Error(bemale.Message);
-                        }
-                        finally {
-                            // Delete retrieved message from server
-                            p3.DeleteMessage(i);
                         }
                     }
 
