@@ -33,7 +33,7 @@ namespace QuataDor.Service
         {
             XmlDocument doc = new XmlDocument();
 
-            XmlElement resNotifRs = doc.CreateElement("OTA_HotelResNotifRS");
+            XmlElement resNotifRs = doc.CreateElement("OTA_HotelResNotifRS", "http://www.opentravel.org/OTA");
             doc.AppendChild(resNotifRs);
 
             resNotifRs.SetAttribute("xmlns:xsi", "http://www.w3.org/2001/XMLSchema-instance");
@@ -47,16 +47,16 @@ namespace QuataDor.Service
             resNotifRs.SetAttribute("Version", "1");
             resNotifRs.SetAttribute("ResResponseType", "Commit");
 
-            XmlElement uniqueID = doc.CreateElement("UniqueID");
+            XmlElement uniqueID = doc.CreateElement("UniqueID", "http://www.opentravel.org/OTA");
             uniqueID.SetAttribute("Type", "RESERVATION");
             uniqueID.SetAttribute("ID", reservationId);
             resNotifRs.AppendChild(uniqueID);
 
-            XmlElement success = doc.CreateElement("Success");
+            XmlElement success = doc.CreateElement("Success", "http://www.opentravel.org/OTA");
             resNotifRs.AppendChild(success);
 
-            XmlElement reservations = doc.CreateElement("TPA_Extension");
-            XmlElement tpa = doc.CreateElement("GiveMeTheCC");
+            XmlElement reservations = doc.CreateElement("TPA_Extension", "http://www.opentravel.org/OTA");
+            XmlElement tpa = doc.CreateElement("GiveMeTheCC", "http://www.opentravel.org/OTA");
             reservations.AppendChild(tpa);
             resNotifRs.AppendChild(reservations);
 
