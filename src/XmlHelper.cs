@@ -71,8 +71,12 @@ namespace QuataDor {
 
             using (StreamReader streamReader = new StreamReader(fi.FullName)) {
                 string first_line = streamReader.ReadLine();
-                if (first_line.StartsWith("<?xml")) {
-                    content = File.ReadAllText(fi.FullName);
+                if (first_line != null && first_line.StartsWith("<?xml")) {
+                    // Read with the encoding that the declaration names
+                    using (XmlTextReader declaration = new XmlTextReader(fi.FullName)) {
+                        declaration.Read();
+                        content = File.ReadAllText(fi.FullName, declaration.Encoding);
+                    }
                 }
                 else {
                     string contentToConvert = "<?xml version=\"1.0\" encoding=\"utf-8\" ?>\n" + File.ReadAllText(fi.FullName, Encoding.GetEncoding("iso-8859-1"));

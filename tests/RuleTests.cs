@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text;
 using System.Xml;
 using QuataDor.Config;
 using QuataDor.Service;
@@ -92,6 +93,20 @@ namespace QuataDor.Tests
                 Assert.Equal("Impossible de trouver le numéro de réservation !", noid.Message);
                 Assert.Equal(new[] { "noid.xml", "unknown.xml" }, env.Files("error"));
                 Assert.Single(env.Platform.Requests);
+            }
+        }
+
+        [Fact]
+        public void Accented_file_declared_iso_8859_1_reaches_the_platform_unchanged()
+        {
+            using (TestEnv env = new TestEnv())
+            {
+                File.WriteAllBytes(Path.Combine(env.Root, "tosend", "a.xml"), Encoding.GetEncoding("iso-8859-1").GetBytes(
+                    "<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?>\n<OTA_HotelAvailNotifRQ HotelName=\"Hôtel Bellevue\"/>"));
+
+                Send(env, "a.xml");
+
+                Assert.Contains("HotelName=\"Hôtel Bellevue\"", env.Platform.Requests.Single().Body);
             }
         }
 

@@ -97,6 +97,7 @@ namespace QuataDor.Service
 
             using (WebClient wc = new WebClient())
             {
+                wc.Encoding = Encoding.UTF8;
                 string encoded = Convert.ToBase64String(Encoding.ASCII.GetBytes(CalreZoConfig.Instance.EbXML.Elratec_Login + ":" + CalreZoConfig.Instance.EbXML.Elratec_Password));
 
                 wc.Headers[HttpRequestHeader.Authorization] = String.Format("Basic {0}", encoded);

@@ -99,7 +99,12 @@ namespace QuataDor.Tools
                 string rawLine = reader.ReadLine();
                 if (rawLine != null && rawLine.StartsWith("<?xml"))
                 {
-                    xml = File.ReadAllText(fi.FullName);
+                    // Read with the encoding that the declaration names
+                    using (XmlTextReader declaration = new XmlTextReader(fi.FullName))
+                    {
+                        declaration.Read();
+                        xml = File.ReadAllText(fi.FullName, declaration.Encoding);
+                    }
                 }
                 else
                 {
