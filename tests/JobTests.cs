@@ -33,7 +33,7 @@ namespace QuataDor.Tests
                 Assert.Contains("> OK: calrezo-config.xml", output);
                 Assert.Contains("> OK: ToSendDir <" + Path.Combine(env.Root, "tosend") + ">", output);
                 Assert.Contains("> ERROR: SentDir <" + Path.Combine(env.Root, "sent") + ">", output);
-                Assert.Contains("> Serveur: localhost:10110", output);
+                Assert.Contains("> Serveur: localhost:10995", output);
                 Assert.Contains("> a.xml: OTA_HotelAvailNotifRQ", output);
                 Assert.Contains("> b.xml: OTA_HotelRateAmountNotifRQ", output);
                 Assert.Contains("> bad.xml: Invalide", output);
@@ -191,7 +191,7 @@ namespace QuataDor.Tests
                 {
                     Assert.Contains(items, i => i.StartsWith("OK: " + folder + ": "));
                 }
-                Assert.Contains("Serveur: localhost:10110\r\n", items);
+                Assert.Contains("Serveur: localhost:10995\r\n", items);
 
                 form.Show();
                 ((Button)form.Controls["btTestMail"]).PerformClick();

@@ -31,7 +31,7 @@ namespace QuataDor.Tests
         {
             Directory.CreateDirectory(Root);
             string config = string.Format(
-                "<Config><Mail><Host>localhost</Host><Port>10110</Port><User>calrezo</User><Password>calrezo-pop3</Password>" +
+                "<Config><Mail><Host>localhost</Host><Port>10995</Port><User>calrezo</User><Password>calrezo-pop3</Password>" +
                 "<Url-acknowledgement>{0}</Url-acknowledgement></Mail><CalreZo>{1}</CalreZo>" +
                 "<EbXML><FromPartyid>HOTEL</FromPartyid><CPAID>12345</CPAID><NbRetry>{2}</NbRetry><RetryInterval>10</RetryInterval>" +
                 "<Elratec><Login>hotel</Login><Password>secret</Password></Elratec><Url>{3}</Url></EbXML></Config>",

@@ -38,7 +38,7 @@ namespace QuataDor.Service {
                 Console.WriteLine("Serveur: {0}:{1}", CalreZoConfig.Instance.Mail.Host, CalreZoConfig.Instance.Mail.Port);
                 Console.WriteLine("Compte: {0}", CalreZoConfig.Instance.Mail.User);
                 try {
-                    p3.Connect(CalreZoConfig.Instance.Mail.Host, CalreZoConfig.Instance.Mail.Port, false);
+                    p3.Connect(CalreZoConfig.Instance.Mail.Host, CalreZoConfig.Instance.Mail.Port, true);
                     p3.Authenticate(CalreZoConfig.Instance.Mail.User, CalreZoConfig.Instance.Mail.Password);
                     int messageCount = p3.GetMessageCount();
                     log.InfoFormat("{0} message(s)", messageCount);
@@ -78,7 +78,7 @@ namespace QuataDor.Service {
                 Console.WriteLine("> Serveur: {0}:{1}", CalreZoConfig.Instance.Mail.Host, CalreZoConfig.Instance.Mail.Port);
                 Console.WriteLine("> Compte: {0}", CalreZoConfig.Instance.Mail.User);
                 try {
-                    p3.Connect(CalreZoConfig.Instance.Mail.Host, CalreZoConfig.Instance.Mail.Port, false);
+                    p3.Connect(CalreZoConfig.Instance.Mail.Host, CalreZoConfig.Instance.Mail.Port, true);
                     Console.WriteLine("> Connexion OK");
                     p3.Authenticate(CalreZoConfig.Instance.Mail.User, CalreZoConfig.Instance.Mail.Password);
                     int messageCount = p3.GetMessageCount();
@@ -95,7 +95,7 @@ namespace QuataDor.Service {
                 Console.WriteLine("> Serveur: {0}:{1}", CalreZoConfig.Instance.Mail.Host, CalreZoConfig.Instance.Mail.Port);
                 Console.WriteLine("> Compte: {0}", CalreZoConfig.Instance.Mail.User);
                 try {
-                    p3.Connect(CalreZoConfig.Instance.Mail.Host, CalreZoConfig.Instance.Mail.Port, false);
+                    p3.Connect(CalreZoConfig.Instance.Mail.Host, CalreZoConfig.Instance.Mail.Port, true);
                     Console.WriteLine("> Connexion OK");
                     p3.Authenticate(CalreZoConfig.Instance.Mail.User, CalreZoConfig.Instance.Mail.Password);
                     int messageCount = p3.GetMessageCount();
