@@ -22,8 +22,8 @@ namespace QuataDor
         {
             if (!configured)
             {
-                // Bugfix connection CALREZO : Ne supporte que des versions inférieures à SSL 2 v0
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                // Connexion CALREZO : TLS 1.0 à 1.2, sans SSL 3
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 ServicePointManager.ServerCertificateValidationCallback += delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                 {
                     return sslPolicyErrors == SslPolicyErrors.None;
