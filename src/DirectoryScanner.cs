@@ -96,10 +96,6 @@ namespace QuataDor
             return filesToSend;
         }
 
-        /// <summary>
-        /// The destination name is worked out twice; the returned FileInfo and the path actually
-        /// used can differ if another file appears between the two calls.
-        /// </summary>
         public FileInfo MoveFileToErrorFolder(FileInfo fi)
         {
             CheckDirectory(CalreZoConfig.Instance.CalreZo.ErrorDir);
@@ -110,7 +106,7 @@ namespace QuataDor
             
             log.DebugFormat("Déplacement du fichier <{0}> vers <{1}>", fi.FullName, destFileInfo.FullName);
 
-            File.Move(fi.FullName, UniqueFileName(destFilename));
+            File.Move(fi.FullName, destFileInfo.FullName);
 
             return destFileInfo;
         }

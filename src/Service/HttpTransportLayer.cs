@@ -19,6 +19,8 @@ namespace QuataDor.Service
 
         public FileInfo fileInfo { get; private set; }
 
+        private static readonly Random rnd = new Random();
+
         public HttpTransportLayer(String filename)
         {
             fileInfo = new FileInfo(filename);
@@ -65,20 +67,15 @@ namespace QuataDor.Service
 
         /// <summary>
         /// The identifier has the form "MID-&lt;CPAID&gt;-&lt;unix seconds&gt;-1-&lt;8 random
-        /// digits&gt;". Each call seeds a new Random, so two calls within the same clock tick can
-        /// produce the same digits.
+        /// digits&gt;". All calls share one Random, so two calls within the same clock tick differ.
         /// </summary>
         private String GenerateMessageId()
         {
-            Random rnd = new Random();
-
             return String.Format("MID-{0}-{1}-1-{2}", CalreZoConfig.Instance.EbXML.CPAID, TimeStamp.UnixTimeStampUTC(), rnd.Next(10000000, 99999999));
         }
 
         private String GenerateConversationId()
         {
-            Random rnd = new Random();
-
             return String.Format("CID-{0}-{1}-1-{2}", CalreZoConfig.Instance.EbXML.CPAID, TimeStamp.UnixTimeStampUTC(), rnd.Next(10000000, 99999999));
         }
 

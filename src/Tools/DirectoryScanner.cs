@@ -109,7 +109,7 @@ namespace QuataDor.Tools
             string errorFile = Path.Combine(Config.CalreZoConfig.Instance.CalreZo.ErrorDir, fi.Name);
             FileInfo newFile = new FileInfo(UniqueFileName(errorFile));
             log.DebugFormat(@"Déplacement du fichier <{0}> vers <{1}>", fi.FullName, newFile.FullName);
-            File.Move(fi.FullName, UniqueFileName(errorFile));
+            File.Move(fi.FullName, newFile.FullName);
             return newFile;
         }
 

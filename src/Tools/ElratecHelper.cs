@@ -5,6 +5,9 @@ namespace QuataDor.Tools
 {
     public static class ElratecHelper
     {
+        // One generator for all calls, so that two calls within the same clock tick differ
+        private static readonly Random gen = new Random();
+
         /// <summary>
         /// Generate a random external message id 
         /// </summary>
@@ -12,7 +15,6 @@ namespace QuataDor.Tools
         public static string GenerateMessageId()
         {
             // The upper bound of Next is exclusive, so the suffix is always 10000000 to 99999998.
-            Random gen = new Random();
             // Format: MID-99999-9999999999-1-99999999
             return "MID-" + CalreZoConfig.Instance.EbXML.CPAID + '-' + TimeStamp.UnixTimeStampUTC() + @"-1-" + gen.Next(10000000, 99999999);
         }
@@ -23,7 +25,6 @@ namespace QuataDor.Tools
         /// <returns>A valid generated conversation Id</returns>
         public static string GenerateConversationId()
         {
-            Random gen = new Random();
             // CID-99999-9999999999-1-99999999
             return "CID-" + CalreZoConfig.Instance.EbXML.CPAID + '-' + TimeStamp.UnixTimeStampUTC() + @"-1-" + gen.Next(10000000, 99999999);
         }
