@@ -33,14 +33,15 @@ namespace QuataDor.Service
         /// </summary>
         private XmlDocument BuildAcknowledgementDocument(string reservationId)
         {
+            const string otaNamespace = "http://www.opentravel.org/OTA";
             XmlDocument doc = new XmlDocument();
 
-            XmlElement resNotifRs = doc.CreateElement("OTA_HotelResNotifRS", "http://www.opentravel.org/OTA");
+            XmlElement resNotifRs = doc.CreateElement("OTA_HotelResNotifRS", otaNamespace);
             doc.AppendChild(resNotifRs);
 
             resNotifRs.SetAttribute("xmlns:xsi", "http://www.w3.org/2001/XMLSchema-instance");
             resNotifRs.SetAttribute("xmlns:xsd", "http://www.w3.org/2001/XMLSchema");
-            resNotifRs.SetAttribute("xmlns", "http://www.opentravel.org/OTA");
+            resNotifRs.SetAttribute("xmlns", otaNamespace);
 
             resNotifRs.SetAttribute("EchoToken", "123456#abc");
             // The local time is converted to UTC in the serialised timestamp.
@@ -49,16 +50,16 @@ namespace QuataDor.Service
             resNotifRs.SetAttribute("Version", "1");
             resNotifRs.SetAttribute("ResResponseType", "Commit");
 
-            XmlElement uniqueID = doc.CreateElement("UniqueID", "http://www.opentravel.org/OTA");
+            XmlElement uniqueID = doc.CreateElement("UniqueID", otaNamespace);
             uniqueID.SetAttribute("Type", "RESERVATION");
             uniqueID.SetAttribute("ID", reservationId);
             resNotifRs.AppendChild(uniqueID);
 
-            XmlElement success = doc.CreateElement("Success", "http://www.opentravel.org/OTA");
+            XmlElement success = doc.CreateElement("Success", otaNamespace);
             resNotifRs.AppendChild(success);
 
-            XmlElement reservations = doc.CreateElement("TPA_Extension", "http://www.opentravel.org/OTA");
-            XmlElement tpa = doc.CreateElement("GiveMeTheCC", "http://www.opentravel.org/OTA");
+            XmlElement reservations = doc.CreateElement("TPA_Extension", otaNamespace);
+            XmlElement tpa = doc.CreateElement("GiveMeTheCC", otaNamespace);
             reservations.AppendChild(tpa);
             resNotifRs.AppendChild(reservations);
 
