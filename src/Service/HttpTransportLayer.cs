@@ -58,10 +58,10 @@ namespace QuataDor.Service
             XmlElement success = doc.CreateElement("Success", otaNamespace);
             resNotifRs.AppendChild(success);
 
-            XmlElement reservations = doc.CreateElement("TPA_Extension", otaNamespace);
-            XmlElement tpa = doc.CreateElement("GiveMeTheCC", otaNamespace);
-            reservations.AppendChild(tpa);
-            resNotifRs.AppendChild(reservations);
+            XmlElement tpaExtension = doc.CreateElement("TPA_Extension", otaNamespace);
+            XmlElement giveMeTheCC = doc.CreateElement("GiveMeTheCC", otaNamespace);
+            tpaExtension.AppendChild(giveMeTheCC);
+            resNotifRs.AppendChild(tpaExtension);
 
             return doc;
         }
@@ -259,17 +259,17 @@ namespace QuataDor.Service
 
             XmlDocument xmlDocument = XmlHelper.LoadFileToXmlDocument(fileInfo);
 
-            String ns = XmlHelper.RootElementLocalName(xmlDocument);
+            String rootName = XmlHelper.RootElementLocalName(xmlDocument);
 
             // A file with no root element is moved to the error folder at once and the exception
             // is not a WebException, so it is never retried.
-            if (ns == String.Empty)
+            if (rootName == String.Empty)
             {
                 DirectoryScanner.Instance.MoveFileToErrorFolder(fileInfo);
                 throw new Exception("Fichier vide");
             }
 
-            bool isAcknowledgment = ns.ToLower() == "OTA_HotelResNotifRQ".ToLower();
+            bool isAcknowledgment = rootName.ToLower() == "OTA_HotelResNotifRQ".ToLower();
 
             log.DebugFormat("acquittement={0}", isAcknowledgment);
 
@@ -369,7 +369,7 @@ namespace QuataDor.Service
                 {
                     fileInfo = DirectoryScanner.Instance.MoveFileToProcessingFolder(fileInfo);
 
-                    SendDocument(xmlDocument, GenerateConversationId(), String.Empty, ns, CalreZoConfig.Instance.EbXML.Url);
+                    SendDocument(xmlDocument, GenerateConversationId(), String.Empty, rootName, CalreZoConfig.Instance.EbXML.Url);
 
                     DirectoryScanner.Instance.MoveFileToSentFolder(fileInfo);
                 }
