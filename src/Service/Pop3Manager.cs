@@ -48,20 +48,20 @@ namespace QuataDor.Service {
                         OpenPop.Mime.Message message = p3.GetMessage(i);
 
                         try {
-                            FileInfo ficaMessage = this.ExtractMessage(message);
+                            FileInfo messageFile = this.ExtractMessage(message);
                             // Delete retrieved message from server once it is saved
                             p3.DeleteMessage(i);
                             try {
-                                HttpTransportLayer htl = new HttpTransportLayer(ficaMessage.FullName);
+                                HttpTransportLayer htl = new HttpTransportLayer(messageFile.FullName);
                                 htl.Execute();
                             }
                             catch (Exception e) {
                                 Console.WriteLine("ERREUR: {0}", e.Message);
                             }
                         }
-                        catch (Exception bemale) {
+                        catch (Exception ex) {
                             Console.WriteLine("ERREUR: message invalide !");
-                            log.Error(bemale.Message);
+                            log.Error(ex.Message);
                         }
                     }
 
@@ -125,9 +125,6 @@ namespace QuataDor.Service {
                 List<OpenPop.Mime.MessagePart> attachements = message.FindAllAttachments();
                 if (attachements.Count() > 0) {
                     OpenPop.Mime.MessagePart firstAttachement = attachements.First();
-                    string ficaMetaFileName = string.Format("{0}-{1}.txt", TimeStamp.UnixTimeStampUTC(), firstAttachement.FileName);
-                    string ficaMetaToSaveName = Path.Combine(CalreZoConfig.Instance.CalreZo.IncomingDir, ficaMetaFileName);
-
                     XmlDocument meta = metaToXml(plainText.GetBodyAsText());
 
                     // get mandatory informations
@@ -159,49 +156,49 @@ namespace QuataDor.Service {
                         log.Info(message_);
                         Console.WriteLine("> " + message_);
 
-                        XmlDocument x = new XmlDocument();
+                        XmlDocument xmlDocument = new XmlDocument();
 
-                        x.LoadXml(firstAttachement.GetBodyAsText());
+                        xmlDocument.LoadXml(firstAttachement.GetBodyAsText());
 
-                        XmlNamespaceManager namespaceManager = new XmlNamespaceManager(x.NameTable);
+                        XmlNamespaceManager namespaceManager = new XmlNamespaceManager(xmlDocument.NameTable);
                         namespaceManager.AddNamespace("x", "http://www.opentravel.org/OTA");
 
                         string echoToken = TimeStamp.UnixTimeStampUTC().ToString();
 
-                        XmlNode nodeEcho = x.SelectSingleNode("//x:OTA_HotelResNotifRQ/@EchoToken", namespaceManager);
+                        XmlNode nodeEcho = xmlDocument.SelectSingleNode("//x:OTA_HotelResNotifRQ/@EchoToken", namespaceManager);
                         if (nodeEcho != null && nodeEcho.Value != null && nodeEcho.Value != "") {
                             echoToken = nodeEcho.Value;
                         }
 
                         // add ConversationId
-                        if (x.DocumentElement != null) {
-                            XmlAttribute attr = x.CreateAttribute("ConversationId");
+                        if (xmlDocument.DocumentElement != null) {
+                            XmlAttribute attr = xmlDocument.CreateAttribute("ConversationId");
                             attr.Value = conversationId;
-                            x.DocumentElement.Attributes.Append(attr);
+                            xmlDocument.DocumentElement.Attributes.Append(attr);
 
-                            attr = x.CreateAttribute("MessageId");
+                            attr = xmlDocument.CreateAttribute("MessageId");
                             attr.Value = messageId;
-                            x.DocumentElement.Attributes.Append(attr);
+                            xmlDocument.DocumentElement.Attributes.Append(attr);
                         }
 
                         int occurence = 0;
                         bool isSaved = true;
                         while (isSaved) {
-                            string ficaName = string.Format("{0}-{1}-{2}.xml", echoToken, XmlHelper.RootElementLocalName(x), occurence.ToString("D2"));
-                            string ficaToSave = Path.Combine(CalreZoConfig.Instance.CalreZo.IncomingDir, ficaName);
-                            if (!IsInsideDirectory(ficaToSave, CalreZoConfig.Instance.CalreZo.IncomingDir)) {
+                            string fileName = string.Format("{0}-{1}-{2}.xml", echoToken, XmlHelper.RootElementLocalName(xmlDocument), occurence.ToString("D2"));
+                            string fileToSave = Path.Combine(CalreZoConfig.Instance.CalreZo.IncomingDir, fileName);
+                            if (!IsInsideDirectory(fileToSave, CalreZoConfig.Instance.CalreZo.IncomingDir)) {
                                 Console.WriteLine("ERREUR: message invalide <{0}>: {1}", sender, subject);
-                                log.ErrorFormat("nom de fichier invalide <{0}>: {1}", sender, ficaName);
+                                log.ErrorFormat("nom de fichier invalide <{0}>: {1}", sender, fileName);
                                 throw new Exception("Message invalide");
                             }
-                            if (File.Exists(ficaToSave)) {
+                            if (File.Exists(fileToSave)) {
                                 occurence++;
                             }
                             else {
-                                x.UnixSave(ficaToSave);
+                                xmlDocument.UnixSave(fileToSave);
                                 isSaved = false;
 
-                                return new FileInfo(ficaToSave);
+                                return new FileInfo(fileToSave);
                             }
                         }
                     }
