@@ -11,7 +11,7 @@ namespace QuataDor
 {
     class Program
     {
-        // You must call AttachConsole(ATTACH_PARENT_PROCESS) to attach the console */
+        // You must call AttachConsole(ATTACH_PARENT_PROCESS) to attach the console
         private const int ATTACH_PARENT_PROCESS = -1;
         [DllImport("kernel32.dll")]
         static extern bool AttachConsole(int dwProcessId);
@@ -24,8 +24,6 @@ namespace QuataDor
         {
             bool result = false;
             // Lecture de la configuration XML
-            String assemblyFileUri = Assembly.GetExecutingAssembly().CodeBase;
-            String execName = Path.GetFileName(assemblyFileUri);
             String xmlConfigFile = Path.Combine(
                 Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
                 "calrezo-config.xml");
@@ -158,7 +156,7 @@ namespace QuataDor
             }
             if (consoleAttached)
             {
-                System.Windows.Forms.SendKeys.SendWait("{ENTER}"); ;
+                System.Windows.Forms.SendKeys.SendWait("{ENTER}");
             }
 
 
