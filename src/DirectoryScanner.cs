@@ -33,8 +33,6 @@ namespace QuataDor
             {
                 Console.WriteLine("Fichiers à envoyer");
             
-                DirectoryInfo di = new DirectoryInfo(CalreZoConfig.Instance.CalreZo.ToSendDir);
-
                 Dictionary<FileInfo, String> files = FetchFilesToSend(true);
 
                 if (files.Count == 0)

@@ -44,7 +44,6 @@ namespace QuataDor.Tools
             if (Directory.Exists(Config.CalreZoConfig.Instance.CalreZo.ToSendDir))
             {
                 Console.WriteLine(@"Fichiers à envoyer");
-                DirectoryInfo di = new DirectoryInfo(Config.CalreZoConfig.Instance.CalreZo.ToSendDir);
                 Dictionary<FileInfo, string> files = FetchFilesToSend(true);
                 if (files.Count == 0)
                 {
@@ -70,8 +69,7 @@ namespace QuataDor.Tools
             Dictionary<FileInfo, string> filesToSend = new Dictionary<FileInfo, string>();
 
             DirectoryInfo di = new DirectoryInfo(Config.CalreZoConfig.Instance.CalreZo.ToSendDir);
-            FileSystemInfo[] fileEntries = di.GetFiles();
-            foreach (FileInfo fi in fileEntries)
+            foreach (FileInfo fi in di.GetFiles())
             {
                 try
                 {
@@ -116,8 +114,8 @@ namespace QuataDor.Tools
         public FileInfo MoveFileToProcessingFolder(FileInfo fi)
         {
             CheckDirectory(Config.CalreZoConfig.Instance.CalreZo.ProcessingDir);
-            string errorFile = Path.Combine(Config.CalreZoConfig.Instance.CalreZo.ProcessingDir, fi.Name);
-            FileInfo newFile = new FileInfo(UniqueFileName(errorFile));
+            string processingFile = Path.Combine(Config.CalreZoConfig.Instance.CalreZo.ProcessingDir, fi.Name);
+            FileInfo newFile = new FileInfo(UniqueFileName(processingFile));
             log.DebugFormat(@"Déplacement du fichier <{0}> vers <{1}>", fi.FullName, newFile.FullName);
             File.Move(fi.FullName, newFile.FullName);
             return newFile;
@@ -126,8 +124,8 @@ namespace QuataDor.Tools
         public FileInfo MoveFileToSentFolder(FileInfo fi)
         {
             CheckDirectory(Config.CalreZoConfig.Instance.CalreZo.SentDir);
-            string errorFile = Path.Combine(Config.CalreZoConfig.Instance.CalreZo.SentDir, fi.Name);
-            FileInfo newFile = new FileInfo(UniqueFileName(errorFile));
+            string sentFile = Path.Combine(Config.CalreZoConfig.Instance.CalreZo.SentDir, fi.Name);
+            FileInfo newFile = new FileInfo(UniqueFileName(sentFile));
             log.DebugFormat(@"Déplacement du fichier <{0}> vers <{1}>", fi.FullName, newFile.FullName);
             File.Move(fi.FullName, newFile.FullName);
             return newFile;
@@ -138,7 +136,7 @@ namespace QuataDor.Tools
         /// </summary>
         public void CheckDirectory(string directoryName)
         {
-            if (!Directory.Exists((directoryName)))
+            if (!Directory.Exists(directoryName))
             {
                 throw new Exception(string.Format(@"Répertoire non trouvé <{0}>", directoryName));
             }
