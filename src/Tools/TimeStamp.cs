@@ -12,9 +12,9 @@ namespace QuataDor.Tools
         public static Double UnixTimeStampUTC()
         {
             DateTime now = DateTime.Now;
-            DateTime Convert = now.ToUniversalTime();
+            DateTime utcNow = now.ToUniversalTime();
             DateTime epoch = new DateTime(1970, 1, 1);
-            return Math.Truncate(Convert.Subtract(epoch).TotalSeconds);
+            return Math.Truncate(utcNow.Subtract(epoch).TotalSeconds);
         }
     }
 }

@@ -51,9 +51,9 @@ namespace QuataDor.Tools
         public static int SelectSingleIntNode(XmlNode rootNode, string xpath, int defaultValue)
         {
             int result = defaultValue;
-            if (int.TryParse(XmlHelper.SelectSingleTextNode(rootNode, xpath), out int tag))
+            if (int.TryParse(XmlHelper.SelectSingleTextNode(rootNode, xpath), out int value))
             {
-                result = tag;
+                result = value;
             }
 
             return result;
@@ -113,9 +113,9 @@ namespace QuataDor.Tools
                     Encoding iso = Encoding.GetEncoding("iso-8859-1");
                     Encoding utf8 = Encoding.UTF8;
 
-                    var utfBytes = iso.GetBytes(xml);
-                    var isoBytes = Encoding.Convert(iso, utf8, utfBytes);
-                    xml = utf8.GetString(isoBytes);
+                    var isoBytes = iso.GetBytes(xml);
+                    var utfBytes = Encoding.Convert(iso, utf8, isoBytes);
+                    xml = utf8.GetString(utfBytes);
                 }
                 
                 // try to correct some slight formatting problems, e,g. EFACT D01B INHOUSE sample file is not valid
