@@ -395,10 +395,8 @@ namespace QuataDor.Service
 
         public void Execute()
         {
-            Action<int> action = new Action<int>(ExecuteTry);
-
             // RetryInterval is given in milliseconds.
-            DoWithRetry(action, new TimeSpan(0, 0, 0, 0, CalreZoConfig.Instance.EbXML.RetryInterval));
+            DoWithRetry(ExecuteTry, new TimeSpan(0, 0, 0, 0, CalreZoConfig.Instance.EbXML.RetryInterval));
         }
     }
 }
