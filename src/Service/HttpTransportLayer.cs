@@ -19,8 +19,6 @@ namespace QuataDor.Service
 
         public FileInfo fileInfo { get; private set; }
 
-        private static readonly Random rnd = new Random();
-
         public HttpTransportLayer(String filename)
         {
             fileInfo = new FileInfo(filename);
@@ -68,16 +66,16 @@ namespace QuataDor.Service
 
         /// <summary>
         /// The identifier has the form "MID-&lt;CPAID&gt;-&lt;unix seconds&gt;-1-&lt;8 random
-        /// digits&gt;". All calls share one Random, so two calls within the same clock tick differ.
+        /// digits&gt;", made by ElratecHelper, whose one Random serves all calls.
         /// </summary>
         private String GenerateMessageId()
         {
-            return String.Format("MID-{0}-{1}-1-{2}", CalreZoConfig.Instance.EbXML.CPAID, TimeStamp.UnixTimeStampUTC(), rnd.Next(10000000, 99999999));
+            return ElratecHelper.GenerateMessageId();
         }
 
         private String GenerateConversationId()
         {
-            return String.Format("CID-{0}-{1}-1-{2}", CalreZoConfig.Instance.EbXML.CPAID, TimeStamp.UnixTimeStampUTC(), rnd.Next(10000000, 99999999));
+            return ElratecHelper.GenerateConversationId();
         }
 
         /// <summary>
